@@ -12,7 +12,7 @@ namespace KNmPgrnoBD.Tests
     /// <summary>Hosts the stand-in server on its own port for each test, and connects as the COM client does.</summary>
     public abstract class ServerTests : IDisposable
     {
-        protected ServiceHost host;
+        ServiceHost host;
         protected readonly KNmPgrno server = new KNmPgrno();
         readonly int port;
 
