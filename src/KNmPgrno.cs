@@ -74,17 +74,11 @@ namespace KNmPgrnoBD
             }
             catch (TimeoutException ex)
             {
-                // Unlike AS_DataRequest, a timeout here also reconnects and retries once.
+                // A timeout reconnects and logs in again, but the delta is not sent again, because
+                // the server may already have applied it. The caller gets the exception type name
+                // followed by the idle-session text.
                 InicializaServer();
-
-                if ((salida = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData)) == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return salida;
-                }
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -342,6 +336,10 @@ namespace KNmPgrnoBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+
+            // The channel from an earlier call, which may be faulted, is released before it is replaced.
+            if (com != null)
+                ((System.ServiceModel.IClientChannel)(com)).Abort();
 
             KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF> wcf = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF>(valueA, valueB);
 

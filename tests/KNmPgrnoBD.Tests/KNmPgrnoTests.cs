@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KNmPgrnoWCF;
@@ -179,6 +180,24 @@ namespace KNmPgrnoBD.Tests
             Restart();
             COMException lost = Assert.Throws<COMException>(() => server.Generic(new object[] { 1 }, out dataOut));
             Assert.Contains("El tiempo de inactividad ha sido superado", lost.Message);
+        }
+
+        [Fact]
+        public void ApplyUpdatesTimeoutIsNotSentAgain()
+        {
+            Login();
+            int errorCount;
+            object ownerData = null;
+            ((IContextChannel)typeof(KNmPgrno).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(server)).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            // The server applies the delta only after the client has timed out.
+            object rows = typeof(KNmPgrnoWCFStub).GetField("Rows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (rows)
+            {
+                COMException timeout = Assert.Throws<COMException>(() => server.AS_ApplyUpdates("timeout", "row1", 0, out errorCount, ref ownerData));
+                Assert.Contains("TimeoutException", timeout.Message);
+            }
+            Assert.Equal(1, server.AS_GetParams("timeout", ref ownerData));
         }
     }
 }
