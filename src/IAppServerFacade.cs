@@ -11,10 +11,10 @@ namespace KNmPgrnoBD
     public interface IAppServerFacade
     {
         /// <summary>
-        /// Stores the two connection values and opens a new channel. Call it before any other
+        /// Stores the server's host and port and opens a new channel. Call it before any other
         /// member, because every forwarded call uses that channel.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         /// <summary>
         /// Returns the server's login result. The arguments are kept so the component can log in
         /// again by itself after a lost connection.

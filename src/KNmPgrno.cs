@@ -31,8 +31,8 @@ namespace KNmPgrnoBD
         /// <summary>
         /// Last connection values, stored by Set_Appserver and replayed by InicializaServer.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
         //method to remotize
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -323,7 +323,7 @@ namespace KNmPgrnoBD
         {
             // The channel must be rebuilt before logging in again, because the login is sent over
             // the new channel.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
@@ -332,16 +332,16 @@ namespace KNmPgrnoBD
         }
 
         //init WCF channel
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             // The channel from an earlier call, which may be faulted, is released before it is replaced.
             if (com != null)
                 ((System.ServiceModel.IClientChannel)(com)).Abort();
 
-            KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF> wcf = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF>(valueA, valueB);
+            KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF> wcf = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF>(host, port);
 
             com = wcf.Channel;
         }
