@@ -14,7 +14,7 @@ namespace KNmPgrnoBD
         /// Text shown to the COM caller when a connection or timeout error is turned into a COM
         /// error without a reconnect.
         /// </summary>
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string IdleSessionMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         /// <summary>
         /// Session channel that every member forwards to. It stays null until Set_Appserver runs.
@@ -78,7 +78,7 @@ namespace KNmPgrnoBD
                 // the server may already have applied it. The caller gets the exception type name
                 // followed by the idle-session text.
                 InicializaServer();
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -192,7 +192,7 @@ namespace KNmPgrnoBD
             {
                 // A timeout does not reconnect here. The caller gets the exception type name
                 // followed by the idle-session text.
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -220,7 +220,7 @@ namespace KNmPgrnoBD
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -249,7 +249,7 @@ namespace KNmPgrnoBD
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -277,7 +277,7 @@ namespace KNmPgrnoBD
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -305,7 +305,7 @@ namespace KNmPgrnoBD
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -435,11 +435,11 @@ namespace KNmPgrnoBD
             {
                 // Generic does not reconnect. Connection and timeout errors become COM errors
                 // carrying the idle-session text.
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -462,11 +462,11 @@ namespace KNmPgrnoBD
             {
                 // The type name and the text are separated by two spaces. This also applies to the
                 // methods below that use the same pattern.
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -487,11 +487,11 @@ namespace KNmPgrnoBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -518,11 +518,11 @@ namespace KNmPgrnoBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -546,11 +546,11 @@ namespace KNmPgrnoBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (Exception ex)
             {
@@ -575,11 +575,11 @@ namespace KNmPgrnoBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (TimeoutException ex)
             {
-                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + IdleSessionMessage);
             }
             catch (Exception ex)
             {
