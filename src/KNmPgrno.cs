@@ -339,11 +339,9 @@ namespace KNmPgrnoBD
 
             // The channel from an earlier call, which may be faulted, is released before it is replaced.
             if (com != null)
-                ((System.ServiceModel.IClientChannel)(com)).Abort();
+                ((System.ServiceModel.IClientChannel)com).Abort();
 
-            KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF> wcf = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF>(host, port);
-
-            com = wcf.Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPgrnoWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -355,10 +353,10 @@ namespace KNmPgrnoBD
             if (com != null)
             {
                 // A faulted channel is aborted, because Close on a faulted WCF channel throws.
-                if (((System.ServiceModel.IClientChannel)(com)).State == System.ServiceModel.CommunicationState.Faulted)
-                    ((System.ServiceModel.IClientChannel)(com)).Abort();
+                if (((System.ServiceModel.IClientChannel)com).State == System.ServiceModel.CommunicationState.Faulted)
+                    ((System.ServiceModel.IClientChannel)com).Abort();
                 else
-                    ((System.ServiceModel.IClientChannel)(com)).Close();
+                    ((System.ServiceModel.IClientChannel)com).Close();
             }
         }
 
@@ -537,8 +535,7 @@ namespace KNmPgrnoBD
                 // A failed cast is reported through the last catch, with the exception type name
                 // first.
                 object[] arreglo = (object[])pDataIN;
-                int salida = com.GenerarRMT(arreglo);
-                return salida;
+                return com.GenerarRMT(arreglo);
             }
             catch (System.ServiceModel.FaultException ex)
             {
