@@ -12,7 +12,7 @@ namespace KNmPgrnoBD
     {
         /// <summary>
         /// Text shown to the COM caller when a connection or timeout error is turned into a COM
-        /// error without a reconnect.
+        /// error instead of being retried.
         /// </summary>
         string IdleSessionMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
